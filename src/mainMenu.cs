@@ -324,6 +324,87 @@ namespace ADIFMerge
             processFiles(fileNames);
         }
 
+        private void processFiles(string[] fileNames)
+        {
+            // Every record of every input file, in list order, goes under one header of our own;
+            // the inputs' own headers are dropped.
+            DateTime started = DateTime.Now;
+            int totalRecords = 0;
+
+            using (StreamWriter log = checkBox_Diag.Checked ? new StreamWriter(textBox_Log.Text, false) : null)
+            using (StreamWriter output = new StreamWriter(textBox_Output.Text, false))
+            {
+                if (log != null)
+                {
+                    log.WriteLine("Merge run " + started.ToString());
+                }
+
+                output.WriteLine("ADIF file merged by ADIFMerge");
+                output.WriteLine("<EOH>");
+
+                for (int x = 0; x < fileNames.Length; x++)
+                {
+                    int records = copyRecords(File.ReadAllText(fileNames[x]), output);
+                    totalRecords += records;
+
+                    if (log != null)
+                    {
+                        log.WriteLine(fileNames[x] + ": " + records + " records");
+                    }
+
+                    backgroundWorker_Process.ReportProgress((x + 1) * 100 / fileNames.Length);
+                }
+
+                if (log != null)
+                {
+                    log.WriteLine("Files: " + fileNames.Length);
+                    log.WriteLine("Records: " + totalRecords);
+                    log.WriteLine("Output: " + textBox_Output.Text);
+                    log.WriteLine("Time taken: " + (DateTime.Now - started).ToString());
+                }
+            }
+        }
+
+        private int copyRecords(string text, StreamWriter output)
+        {
+            // A field is <NAME:LENGTH> or <NAME:LENGTH:TYPE> followed by exactly LENGTH characters,
+            // so its value may hold '<' or a line break. Only fields before an <EOR> make a record.
+            string separator = radioButton_MultiLine.Checked ? Environment.NewLine : "";
+            string record = "";
+            int records = 0;
+            int pos = text.IndexOf("<EOH>", StringComparison.OrdinalIgnoreCase);
+            pos = (pos < 0) ? 0 : pos + 5;
+
+            while ((pos = text.IndexOf('<', pos)) >= 0)
+            {
+                int close = text.IndexOf('>', pos);
+                if (close < 0)
+                {
+                    break;
+                }
+
+                string tag = text.Substring(pos, close + 1 - pos);
+                string[] parts = tag.Trim('<', '>').Split(':');
+                pos = close + 1;
+
+                if (parts.Length > 1)
+                {
+                    int length = int.Parse(parts[1]);
+                    record += tag + text.Substring(pos, length) + separator;
+                    pos += length;
+                }
+                else if (parts[0].Equals("EOR", StringComparison.OrdinalIgnoreCase))
+                {
+                    output.WriteLine(record + "<EOR>");
+                    output.Write(separator);
+                    record = "";
+                    records++;
+                }
+            }
+
+            return records;
+        }
+
         private void backgroundWorker_Process_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             button_Merge.Enabled = true;
