@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using ADIFMerge;
 using Xunit;
 
 namespace ADIFMerge.Tests
@@ -54,7 +53,7 @@ namespace ADIFMerge.Tests
                 Application.DoEvents();
             }
             Assert.True(merge.Enabled);
-            return File.Exists(output) ? File.ReadAllText(output) : null;
+            return File.ReadAllText(output);
         }
 
         [Fact]
