@@ -408,6 +408,11 @@ namespace ADIFMerge
         private void backgroundWorker_Process_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             button_Merge.Enabled = true;
+
+            if (e.Error != null)
+            {
+                System.Windows.Forms.MessageBox.Show("Merge failed: " + e.Error.Message);
+            }
         }     
 
         private void backgroundWorker_Process_ProgressChanged(object sender, ProgressChangedEventArgs e)

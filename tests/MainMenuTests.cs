@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -128,9 +129,24 @@ namespace ADIFMerge.Tests
         }
 
         [Fact]
-        public void UnreadableInputEndsMergeAndMergeComesBackOn()
+        public void UnreadableInputEndsMergeWithAMessageAndMergeComesBackOn()
         {
+            // Mono's message box is a form that keeps its text in msgbox_text.
+            string message = null;
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += delegate
+            {
+                foreach (Form box in Application.OpenForms.Cast<Form>().Where(open => open != form).ToList())
+                {
+                    message = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+                    box.Close();
+                }
+            };
+            timer.Start();
             Merge(Path.Combine(dir, "missing.adi"));
+            timer.Stop();
+            Assert.StartsWith("Merge failed: ", message);
+            Assert.Contains("missing.adi", message);
         }
     }
 }
