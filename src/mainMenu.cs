@@ -302,9 +302,13 @@ namespace ADIFMerge
             }
             else
             {
-                // RunWorkerAsync throws if the worker is already busy, so Merge stays disabled
-                // until RunWorkerCompleted turns it back on.
+                // RunWorkerAsync throws if the worker is already busy, and the worker reads the
+                // list, so Merge and the list buttons stay disabled until RunWorkerCompleted turns
+                // them back on.
                 button_Merge.Enabled = false;
+                button_Browse.Enabled = false;
+                button_Delete.Enabled = false;
+                button_Clear.Enabled = false;
                 backgroundWorker_Process.RunWorkerAsync(1);
             }
         }
@@ -408,6 +412,9 @@ namespace ADIFMerge
         private void backgroundWorker_Process_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             button_Merge.Enabled = true;
+            button_Browse.Enabled = true;
+            button_Delete.Enabled = true;
+            button_Clear.Enabled = true;
 
             if (e.Error != null)
             {
