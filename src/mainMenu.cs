@@ -321,8 +321,7 @@ namespace ADIFMerge
 
             for (int x = 0; x < fileList.Items.Count; x++)
             {
-                string fileName = fileList.Items[x].ToString();
-                fileNames[x] = fileName;
+                fileNames[x] = fileList.Items[x].ToString();
             }
 
             processFiles(fileNames);
